@@ -115,10 +115,14 @@ namespace CoreRenvarexECR.Tests
         }
 
         [Fact]
-        public void TcpHeartBeatFindsOnlyAListeningTerminal()
+        public void TcpLinkReachesOnlyAListeningTerminal()
         {
             Assert.True(service.doTCPIPHeartBeatCheck("127.0.0.1", terminal.TcpPort));
             Assert.False(service.doTCPIPHeartBeatCheck("127.0.0.1", TerminalFixture.FreeTcpPort()));
+
+            Assert.Equal(0, service.doTCPIPConnection("127.0.0.1", terminal.TcpPort));
+            Assert.True(service.sock.Connected);
+            Assert.Equal(0, service.doTCPIPDisconnection());
         }
 
         [Fact]
