@@ -805,8 +805,9 @@ namespace CoreRenvarexECR
                 catch (SocketException se)
                 {
                     Serilog.Log.Error("SocketException occurred: {Message}", se.Message);
-                    doTCPIPDisconnection();
-                    if (se.SocketErrorCode == SocketError.WouldBlock ||
+                    // The socket stays open for a retry. A blocking socket reports its receive
+                    // timeout as WouldBlock under Mono, and that is not retried.
+                    if ((se.SocketErrorCode == SocketError.WouldBlock && !sock.Blocking) ||
                         se.SocketErrorCode == SocketError.IOPending ||
                         se.SocketErrorCode == SocketError.NoBufferSpaceAvailable)
                     {
@@ -815,6 +816,7 @@ namespace CoreRenvarexECR
                         continue;
                     }
                     Serilog.Log.Error("Serious socket error occurred: {ErrorCode}, {ErrorMessage}", se.SocketErrorCode, se.Message);
+                    doTCPIPDisconnection();
                     throw;
                 }
             } while (responseCount < response.Length);
@@ -975,8 +977,8 @@ namespace CoreRenvarexECR
                         Serilog.Log.Debug("Packed request data: {inputReqData}, Transaction Type: {transactionType}, Signature: {szSignature}",
                             inputReqData, transactionType, szSignature);
 
-                        // Resize the packed array so that trailing zero bytes are not sent
-                        byte[] finalReqData = TrimTrailingBytes(szEcrBuffer, 0);
+                        // Only STX..ETX plus the LRC byte of the packed buffer is sent.
+                        byte[] finalReqData = BuildRequestFrame(szEcrBuffer);
                         Serilog.Log.Information("Packed data resized and ready to send. Data size: {Size}", finalReqData.Length);
 
                         stage = 3;

@@ -6,9 +6,10 @@
 --com NAME: opens a pseudo-terminal pair, raw and without echo, and links NAME in the
 current folder to its slave side, which Mono opens as the serial port "NAME".
 --tcp PORT: listens on 127.0.0.1:PORT.
-For each request frame (STX .. 0xFC ETX, then the LRC byte, or a short quiet gap after
-the ETX) it sends one reply built from the request: STX; 0xFC and the request's command
-code; 0xFC and "00"; 0xFC before each further field of the request; 0xFC, ETX, LRC.
+For each request frame (STX .. 0xFC ETX, then the LRC byte) it sends one reply built from
+the request: STX; 0xFC and the request's command code; 0xFC and "00"; 0xFC before each
+further field of the request; 0xFC, ETX, LRC. A frame whose LRC byte is wrong, or missing
+(a short quiet gap after the ETX), gets a NAK instead.
 It prints each request and reply in hex and runs until it is stopped.
 """
 import argparse
@@ -20,7 +21,7 @@ import sys
 import time
 import tty
 
-STX, ETX, FS = 0x02, 0x03, 0xFC
+STX, ETX, FS, NAK = 0x02, 0x03, 0xFC, 0x15
 QUIET_AFTER_ETX = 0.2  # seconds to wait for the LRC byte after the ETX
 
 
@@ -76,7 +77,7 @@ class Channel:
                     return
                 end = etx + 2
             request, self.buffer = self.buffer[:end], self.buffer[end:]
-            reply = reply_to(request)
+            reply = reply_to(request) if end == etx + 3 and lrc(request[1:]) == 0 else bytes([NAK])
             print("%s request: %s" % (self.name, hexed(request)), flush=True)
             print("%s reply:   %s" % (self.name, hexed(reply)), flush=True)
             self.send(reply)

@@ -98,6 +98,39 @@ namespace CoreRenvarexECR.Tests
         }
 
         [Fact]
+        public void SocketReceiveRetriesAWouldBlockOnTheOpenSocket()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            service.sock.Connect((IPEndPoint)listener.LocalEndpoint);
+            using (var terminal = listener.AcceptTcpClient())
+            {
+                service.sock.Blocking = false;
+                Task.Delay(200).ContinueWith(_ => terminal.GetStream().Write(Frame("OK"), 0, 2));
+                byte[] reply;
+
+                service.socketReceive(out reply);
+
+                Assert.Equal(Frame("OK"), reply);
+            }
+            listener.Stop();
+        }
+
+        [Fact(Timeout = 150000)]
+        public async Task SilentTerminalStopsAtStageFourAfterTheReceiveDeadline()
+        {
+            // The connections wait in the listen queue and get no reply.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            int stage = await Task.Run(() => { string response; return service.doTCPIPTransaction("127.0.0.1", port, "1", 0, "s", out response); });
+
+            Assert.Equal(4, stage);
+            listener.Stop();
+        }
+
+        [Fact]
         public void LongC2ReplyDecodesFromFieldFive()
         {
             int stage;

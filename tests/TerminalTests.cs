@@ -132,6 +132,9 @@ namespace CoreRenvarexECR.Tests
 
             Assert.Equal(0, service.doTCPIPTransaction("127.0.0.1", terminal.TcpPort, "500", 11, "s", out response));
             Assert.StartsWith("\x02;11;00;500;s;\x03", response);
+            // The LRC of this request is zero, and it is sent all the same.
+            Assert.Equal(0, service.doTCPIPTransaction("127.0.0.1", terminal.TcpPort, "55", 11, "s", out response));
+            Assert.StartsWith("\x02;11;00;55;s;\x03", response);
         }
     }
 }
