@@ -523,7 +523,7 @@ namespace CoreRenvarexECR
             // the LRC byte after the ETX exists in the buffer.
             for (int i = 1; i + 2 < packed.Length; i++)
             {
-                if (packed[i] == 0xFC && packed[i + 1] == 0x03) { etx = i + 1; break; }
+                if (packed[i] == 0xFC && packed[i + 1] == ETX) { etx = i + 1; break; }
             }
             if (etx < 0)
                 throw new System.IO.InvalidDataException("ECR.dll pack() produced no ETX: " + BitConverter.ToString(packed));
