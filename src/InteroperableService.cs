@@ -731,13 +731,13 @@ namespace CoreRenvarexECR
                 // Each read waits no longer than the idle gap or the time left, whichever is
                 // shorter. The idle checks above then run again after each wakeup.
                 int chunkTimeout = Math.Min(idleGap, remaining);
-                int read_ = read(chunk, chunkTimeout);
-                if (read_ > 0)
+                int bytesRead = read(chunk, chunkTimeout);
+                if (bytesRead > 0)
                 {
                     lastReceiveMs = clock.ElapsedMilliseconds;
                     int previousCount = received.Count;
-                    for (int i = 0; i < read_; i++) received.Add(chunk[i]);
-                    Serilog.Log.Debug("Received {Count} bytes from terminal (total {Total})", read_, received.Count);
+                    for (int i = 0; i < bytesRead; i++) received.Add(chunk[i]);
+                    Serilog.Log.Debug("Received {Count} bytes from terminal (total {Total})", bytesRead, received.Count);
 
                     if (stx < 0)
                     {
