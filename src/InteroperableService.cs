@@ -460,7 +460,7 @@ namespace CoreRenvarexECR
                         // after STX and one more byte. For example, bytes 0x42 0x32 give "4232",
                         // which SetReadTimeout maps to 90000 ms. A frame of 3 bytes or fewer gives
                         // "", and so the default timeout.
-                        string responseCodes = finalReqData.Length > 3
+                        string commandCode = finalReqData.Length > 3
                             ? string.Format("{0:x2}{1:x2}", finalReqData[2], finalReqData[3])
                             : "";
                         stage = 3;
@@ -471,7 +471,7 @@ namespace CoreRenvarexECR
                         serial.Write(finalReqData, 0, finalReqData.Length); // Sending transaction request
                         Serilog.Log.Information("Request sent. Waiting for terminal response.");
                         stage = 4;
-                        SetReadTimeout(responseCodes); // Set read timeout
+                        SetReadTimeout(commandCode); // Set read timeout
                         byte[] terminalResponse;
                         // The ReadTimeout set just above is used as the overall deadline for the
                         // whole frame. Inside ReadFrame each single Read gets its own shorter
@@ -1263,10 +1263,10 @@ namespace CoreRenvarexECR
         /// <summary>
         /// Sets the serial ReadTimeout from the request's command code.
         /// </summary>
-        private void SetReadTimeout(string responseCode)
+        private void SetReadTimeout(string commandCode)
         {
             // The code is the hex text of request bytes 2 and 3. Codes not listed get 50000 ms.
-            switch (responseCode)
+            switch (commandCode)
             {
                 case "4232":
                     serial.ReadTimeout = 90000; // 90 seconds read timeout
@@ -1290,7 +1290,7 @@ namespace CoreRenvarexECR
                     serial.ReadTimeout = 50000; // Default read timeout
                     break;
             }
-            Serilog.Log.Information("Set read timeout based on response code {responseCode}: {Timeout}", responseCode, serial.ReadTimeout);
+            Serilog.Log.Information("Set read timeout based on response code {responseCode}: {Timeout}", commandCode, serial.ReadTimeout);
         }
     }
 }
