@@ -1078,11 +1078,7 @@ namespace CoreRenvarexECR
             // example, "4332" gives "C2".
             for (int i = 0; i + 1 < hexString.Length; i += 2)
             {
-                string hs = string.Empty;
-                hs = hexString.Substring(i, 2);
-                Int64 decval = System.Convert.ToInt64(hs, 16);
-                char character = System.Convert.ToChar(decval);
-                ascii = ascii + character;
+                ascii = ascii + System.Convert.ToChar(System.Convert.ToInt64(hexString.Substring(i, 2), 16));
             }
 
             return ascii;
