@@ -585,8 +585,7 @@ namespace CoreRenvarexECR
             }
 
             // resps[1] always exists here because fields.Length >= 2 was checked above.
-            string transactionType = CheckingTransactionType(resps[1]); // translate transaction ID
-            resps[1] = transactionType;
+            resps[1] = CheckingTransactionType(resps[1]); // translate transaction ID
             return ConvertStringArrayToString(resps);
         }
 
