@@ -1117,15 +1117,15 @@ namespace CoreRenvarexECR
 
             // This counts every digit seen so far, not only digits next to each other. Separators
             // between digit groups do not reset the count.
-            int consecutiveDigits = 0;
+            int digitsSeen = 0;
             for (int i = 0; i < result.Length; i++)
             {
                 if (Char.IsDigit(result[i]))
                 {
-                    consecutiveDigits++;
+                    digitsSeen++;
 
                     // Masking starts after the first 6 digits
-                    if (consecutiveDigits > 6)
+                    if (digitsSeen > 6)
                     {
                         indexToStartMasking = i;
                         break;
@@ -1140,17 +1140,17 @@ namespace CoreRenvarexECR
             }
 
             // Variable to count the number of digits encountered for the last 4 digits masking
-            int digitsMasked = 0;
+            int digitsFromEnd = 0;
 
             // Mask every digit before the last 4, down to the start index
             for (int i = result.Length - 1; i >= indexToStartMasking; i--)
             {
                 if (Char.IsDigit(result[i]))
                 {
-                    digitsMasked++;
+                    digitsFromEnd++;
 
                     // Keep the last 4 digits
-                    if (digitsMasked > 4)
+                    if (digitsFromEnd > 4)
                     {
                         result[i] = '*';
                     }
