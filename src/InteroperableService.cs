@@ -929,7 +929,7 @@ namespace CoreRenvarexECR
             Serilog.Log.Debug("Entering doTCPIPTransaction() method");
             Serilog.Log.Information("Starting TCP/IP transaction with IP: {IP}, Port: {PORT}, Transaction Type: {transactionType}", IP, PORT, transactionType);
 
-            byte[] terminalResponse = new byte[50000];
+            byte[] terminalResponse;
             string responseCode = "";
             int stage = 1;
 
