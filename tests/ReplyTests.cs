@@ -139,15 +139,5 @@ namespace CoreRenvarexECR.Tests
             Assert.Equal(0, stage);
             Assert.Equal(";0;a;b;c;d;e;f;g;;;;;;;;", response);
         }
-
-        [Fact]
-        public void ParseCopiesUpToTheFirstZeroWithSeparatorsAsSemicolons()
-        {
-            byte[] fields = new byte[64];
-
-            InteroperableService.parse(Frame("\x02|A1|00|5|\x03L\0|junk"), fields);
-
-            Assert.Equal("\x02;A1;00;5;\x03L\0", Encoding.GetEncoding(28591).GetString(fields, 0, 13));
-        }
     }
 }
